@@ -30,7 +30,7 @@ namespace OpenIE
 
                 //Get the main property of the string that will be part of the Registry key
                 var myuri = new Uri(urlStr);
-                string mainStr = myuri.Host.ToString();
+                string mainStr = myuri.Host;
                 string[] str = mainStr.Split('.');
                 
                 //Change Windows Registry for new URL property
